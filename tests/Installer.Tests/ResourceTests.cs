@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
 using Xunit;
@@ -43,5 +44,13 @@ public class ResourceTests
         Assert.Equal(pngSignature, Resource("logo.png").Take(8));
         Assert.Equal(pngSignature, Resource("artwork.png").Take(8));
         Assert.False(string.IsNullOrWhiteSpace(Encoding.UTF8.GetString(Resource("license.txt"))));
+    }
+
+    [Fact]
+    public void EmbeddedSetupMatchesItsDigestAsExtractPayloadChecksIt()
+    {
+        var actual = Convert.ToHexString(SHA256.HashData(Resource("original.exe")));
+        var expected = Encoding.UTF8.GetString(Resource("payload.sha256")).Trim();
+        Assert.Equal(expected, actual, ignoreCase: true);
     }
 }
