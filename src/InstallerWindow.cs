@@ -18,7 +18,7 @@ using WinForms = System.Windows.Forms;
 namespace ParaCubeInstaller {
     internal sealed class InstallerWindow : Window {
         private const string AppTitle = "参数魔方云平台";
-        private const long RecommendedFreeBytes = 268435456L;
+        private const long RecommendedFreeBytes = 256L * 1024 * 1024;
 
         private readonly Canvas canvas;
         private readonly CheckBox consent;
@@ -174,8 +174,6 @@ namespace ParaCubeInstaller {
                 // A bare drive root such as "C:\" is refused; the install needs a folder beneath
                 // it.
                 if (string.Equals(full, root, StringComparison.OrdinalIgnoreCase)) return "请选择磁盘下的文件夹。";
-                // RecommendedFreeBytes is 268435456, which is 256 × 1024 × 1024, matching the "256
-                // MB" in the message.
                 if (drive.AvailableFreeSpace < RecommendedFreeBytes) return "可用磁盘空间不足，请至少预留 256 MB。";
             } catch (ArgumentException) {
                 return "安装路径无效，请重新选择。";
