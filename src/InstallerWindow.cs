@@ -109,8 +109,7 @@ namespace ParaCubeInstaller {
         private T Get<T>(string name) where T : class { return (T)canvas.FindName(name); }
 
         internal static Stream Resource(string name) {
-            var assembly = typeof(InstallerWindow).Assembly;
-            var stream = assembly.GetManifestResourceStream(name);
+            var stream = typeof(InstallerWindow).Assembly.GetManifestResourceStream(name);
             // A missing resource fails loudly here instead of handing a null stream to callers.
             if (stream == null) throw new InvalidDataException("安装程序缺少资源 " + name);
             return stream;
@@ -265,8 +264,7 @@ namespace ParaCubeInstaller {
                     if (Directory.Exists(path.Text)) folder.SelectedPath = path.Text;
                     // Wrapping the WPF dialog's handle makes the folder browser modal to the
                     // options dialog rather than to the main window.
-                    var owner = new NativeOwner(dialog);
-                    if (folder.ShowDialog(owner) == WinForms.DialogResult.OK)
+                    if (folder.ShowDialog(new NativeOwner(dialog)) == WinForms.DialogResult.OK)
                         path.Text = folder.SelectedPath;
                 }
             };
@@ -321,9 +319,8 @@ namespace ParaCubeInstaller {
             try {
                 // RunInstaller blocks on WaitForExit, so it runs on the thread pool. Status
                 // updates are marshalled back to the UI thread through Dispatcher.Invoke.
-                Func<int> run = () => RunInstaller(staging, logPath, selectedDirectory, message =>
-                    Dispatcher.Invoke(() => Status(message)));
-                var exitCode = await Task.Run(run);
+                var exitCode = await Task.Run(() => RunInstaller(staging, logPath, selectedDirectory, message =>
+                    Dispatcher.Invoke(() => Status(message))));
                 // 3010 counts as success because InstallArguments passes /RESTARTEXITCODE=3010
                 // together with /NORESTART. In that case the user is told to reboot rather than
                 // being rebooted.
