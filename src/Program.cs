@@ -26,7 +26,7 @@ namespace ParaCubeInstaller
                 }
                 if (!acquired)
                 {
-                    System.Windows.MessageBox.Show("参数魔方云平台安装程序已在运行。", "参数魔方云平台");
+                    MessageBox.Show("参数魔方云平台安装程序已在运行。", "参数魔方云平台");
                     return;
                 }
                 try
@@ -36,7 +36,7 @@ namespace ParaCubeInstaller
                 }
                 catch (Exception ex)
                 {
-                    System.Windows.MessageBox.Show(ex.Message, "安装程序无法启动", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                    MessageBox.Show(ex.Message, "安装程序无法启动", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 finally
                 {
